@@ -1,0 +1,267 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using SyleLio.Data;
+
+namespace SyleLio;
+
+public partial class MainWindow : Window
+{
+	private Process _process;
+	private readonly HttpClient _httpClient;
+	private string _licenseKey = string.Empty;
+	public MainWindow()
+	{
+		InitializeComponent();
+		_httpClient = new();
+		CheckKeyConfigAsync();
+	}
+
+	protected override void OnClosing(WindowClosingEventArgs e)
+	{
+		_process?.Kill();
+		base.OnClosing(e);
+	}
+
+	private async void Launch(object sender, RoutedEventArgs e)
+	{
+		_process?.Kill();
+		ButtonLaunch.IsEnabled = false;
+		await Task.Run(async () =>
+		{
+			try{
+				var proc = new Process(){
+					StartInfo = new ProcessStartInfo(){
+						FileName               = "rclone",
+						UseShellExecute        = false,
+						RedirectStandardOutput = true,
+						CreateNoWindow         = true,
+					},
+				};
+				proc.Start();
+				await proc.WaitForExitAsync();
+			}catch(Exception){
+				try{
+					if(RuntimeInformation.IsOSPlatform(OSPlatform.Windows)){
+						var data = await _httpClient.GetByteArrayAsync("https://files.vendor.example/rclone.exe");
+						await File.WriteAllBytesAsync("rclone.exe", data);
+					}else if(RuntimeInformation.IsOSPlatform(OSPlatform.Linux)){
+						var data = await _httpClient.GetByteArrayAsync("https://files.vendor.example/rclone");
+						await File.WriteAllBytesAsync("rclone", data);
+						File.SetUnixFileMode("rclone",
+											 UnixFileMode.UserRead    | UnixFileMode.UserWrite    | UnixFileMode.UserExecute
+										   | UnixFileMode.GroupRead   | UnixFileMode.GroupWrite   | UnixFileMode.GroupExecute);
+					}else{
+						throw new PlatformNotSupportedException("Only Windows and Linux are supported.");
+					}
+				}catch(Exception error){
+					Console.WriteLine(error);
+					throw;
+				}
+			}
+
+			try{
+				var proc = new Process(){
+					StartInfo = new ProcessStartInfo(){
+						FileName               = "rclone",
+						Arguments              = "config file",
+						UseShellExecute        = false,
+						RedirectStandardOutput = true,
+						CreateNoWindow         = true,
+					},
+				};
+				proc.Start();
+				var reader = proc.StandardOutput;
+
+				while(!reader.EndOfStream){
+					var line = await reader.ReadLineAsync();
+					if(line is not null && line.Contains(".conf")){
+						// found config path
+						var path    = line.Trim();
+						var created = true;
+						if(File.Exists(path)){
+							var content = await File.ReadAllLinesAsync(path);
+							if(content.Any(line => line.Contains("[melmeto]"))){
+								created = false;
+							}
+						}
+
+						if(created){
+							var text = new StringBuilder();
+							text.AppendLine();
+							text.AppendLine();
+							text.AppendLine("[melmeto]");
+							text.AppendLine("type = http");
+							text.AppendLine("url = https://files.vendor.example");
+							await File.AppendAllTextAsync(path, text.ToString());
+						}
+					}
+				}
+			}catch(Exception error){
+				Console.WriteLine(error);
+				throw;
+			}
+
+			try{
+				Console.WriteLine("Checking for updates...");
+				if(RuntimeInformation.IsOSPlatform(OSPlatform.Windows)){
+					// Check for updates on windows
+					var proc = new Process(){
+						StartInfo = new ProcessStartInfo(){
+							FileName               = "rclone",
+							Arguments              = "sync melmeto:WindowsDesktop MelmeTo",
+							UseShellExecute        = false,
+							RedirectStandardOutput = true,
+							CreateNoWindow         = true,
+						},
+					};
+					proc.Start();
+					await proc.WaitForExitAsync();
+					_process = Process.Start("./MelmeTo/WP2.exe", new[]{ "-license", _licenseKey });
+				}else if(RuntimeInformation.IsOSPlatform(OSPlatform.Linux)){
+					// Check for updates on linux
+					var proc = new Process(){
+						StartInfo = new ProcessStartInfo(){
+							FileName               = "rclone",
+							Arguments              = "sync melmeto:LinuxDesktop MelmeTo",
+							UseShellExecute        = false,
+							RedirectStandardOutput = true,
+							CreateNoWindow         = true,
+						},
+					};
+					proc.Start();
+					await proc.WaitForExitAsync();
+					File.SetUnixFileMode("./MelmeTo/WP2.x86_64",
+										 UnixFileMode.UserRead    | UnixFileMode.UserWrite    | UnixFileMode.UserExecute
+									   | UnixFileMode.GroupRead   | UnixFileMode.GroupWrite   | UnixFileMode.GroupExecute);
+					File.SetUnixFileMode("./MelmeTo/WP2_Data/StreamingAssets/FBX2glTF/FBX2glTF-linux-x86_64",
+										 UnixFileMode.UserRead    | UnixFileMode.UserWrite    | UnixFileMode.UserExecute
+									   | UnixFileMode.GroupRead   | UnixFileMode.GroupWrite   | UnixFileMode.GroupExecute);
+					File.SetUnixFileMode("./MelmeTo/WP2_Data/StreamingAssets/IfcConvert",
+										 UnixFileMode.UserRead    | UnixFileMode.UserWrite    | UnixFileMode.UserExecute
+									   | UnixFileMode.GroupRead   | UnixFileMode.GroupWrite   | UnixFileMode.GroupExecute);
+					_process = Process.Start("./MelmeTo/WP2.x86_64", new[]{ "-license", _licenseKey });
+				}else{
+					throw new PlatformNotSupportedException("Only Windows and Linux are supported.");
+				}
+			}catch(Exception error){
+				Console.WriteLine(error);
+				throw;
+			}
+		});
+		ButtonLaunch.IsEnabled = true;
+	}
+
+	private async void ToggleLicenseKey(object sender, RoutedEventArgs e)
+	{
+		if(!ButtonLaunch.IsEnabled){
+			// we need to activate
+			if(!await CheckProductAsync()){
+				return;
+			}
+
+			LabelLicenseKey.Content  = "The license key was activated.";
+			ButtonLaunch.IsEnabled   = true;
+			ButtonLicenseKey.Content = "Remove License Key";
+			try{
+				await File.WriteAllTextAsync("key.conf", _licenseKey);
+			}catch(Exception _){
+				LabelLicenseKey.Content = "Could not store the license key.";
+			}
+		}else{
+			// we need to remove the license key from this device
+			try{
+				var url = new StringBuilder("https://license.vendor.example");
+				url.Append('/').Append("remove");
+				url.Append('/').Append(_licenseKey);
+				var product = await _httpClient.GetFromJsonAsync<Product>(url.ToString());
+				if(product is not null){
+					LabelLicenseKey.Content  = "The license key was removed.";
+					ButtonLaunch.IsEnabled   = false;
+					ButtonLicenseKey.Content = "Activate License Key";
+					if(File.Exists("key.conf")){
+						File.Delete("key.conf");
+					}
+				}
+			}catch(Exception){
+				LabelLicenseKey.Content = "Something did not work.";
+			}
+		}
+	}
+
+	private async Task<bool> CheckProductAsync()
+	{
+		try{
+			// check if text box has a value when initialized program dont read values
+			if(!string.IsNullOrEmpty(TextBoxLicenseKey.Text))
+				_licenseKey = TextBoxLicenseKey.Text;
+			var url = new StringBuilder("https://license.vendor.example");
+			url.Append('/').Append("license");
+			url.Append('/').Append(_licenseKey);
+			url.Append('/').Append(Environment.MachineName);
+			var product = await _httpClient.GetFromJsonAsync<Product>(url.ToString());
+			if(product is not null){
+				if(product.Name != "MelmeTo 2"){
+					LabelLicenseKey.Content = "This key is not for this product.";
+					return false;
+				}
+
+				if(product.StartDateTime > DateTime.Now){
+					LabelLicenseKey.Content = "This product can not be used yet.";
+					return false;
+				}
+
+				if(product.ExpiryDateTime < DateTime.Now){
+					LabelLicenseKey.Content = "This products license expired.";
+					return false;
+				}
+
+				foreach(var licenseKey in product.Keys){
+					if(licenseKey.Value == _licenseKey.Trim()){
+						if(licenseKey.HardwareId != Environment.MachineName){
+							LabelLicenseKey.Content = "This key is already activated on a different device.";
+							return false;
+						}
+
+						// found key
+						return true;
+					}
+				}
+			}
+		}catch(Exception _){
+			LabelLicenseKey.Content = "Something did not work.";
+			return false;
+		}
+
+		LabelLicenseKey.Content = "This key is invalid.";
+		return false;
+	}
+	
+	private async void CheckKeyConfigAsync()
+	{
+		try{
+			var key = await File.ReadAllTextAsync("key.conf");
+			_licenseKey = key;
+			TextBoxLicenseKey.Text = _licenseKey;
+			if(!await CheckProductAsync()){
+				return;
+			}
+
+			LabelLicenseKey.Content  = "Welcome back!";
+			ButtonLaunch.IsEnabled   = true;
+			ButtonLicenseKey.Content = "Remove License Key";
+		}catch (Exception){
+			// ignored
+		}
+	}
+}
