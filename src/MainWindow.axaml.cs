@@ -20,6 +20,8 @@ public partial class MainWindow : Window
 	private Process _process;
 	private readonly HttpClient _httpClient;
 	private string _licenseKey = string.Empty;
+	private readonly string _licenseUrl = Environment.GetEnvironmentVariable("SYLELIO_LICENSE_URL") ?? "https://license.vendor.example";
+	private readonly string _filesUrl   = Environment.GetEnvironmentVariable("SYLELIO_FILES_URL") ?? "https://files.vendor.example";
 	public MainWindow()
 	{
 		InitializeComponent();
@@ -53,10 +55,10 @@ public partial class MainWindow : Window
 			}catch(Exception){
 				try{
 					if(RuntimeInformation.IsOSPlatform(OSPlatform.Windows)){
-						var data = await _httpClient.GetByteArrayAsync("https://files.vendor.example/rclone.exe");
+						var data = await _httpClient.GetByteArrayAsync(_filesUrl + "/rclone.exe");
 						await File.WriteAllBytesAsync("rclone.exe", data);
 					}else if(RuntimeInformation.IsOSPlatform(OSPlatform.Linux)){
-						var data = await _httpClient.GetByteArrayAsync("https://files.vendor.example/rclone");
+						var data = await _httpClient.GetByteArrayAsync(_filesUrl + "/rclone");
 						await File.WriteAllBytesAsync("rclone", data);
 						File.SetUnixFileMode("rclone",
 											 UnixFileMode.UserRead    | UnixFileMode.UserWrite    | UnixFileMode.UserExecute
@@ -102,7 +104,7 @@ public partial class MainWindow : Window
 							text.AppendLine();
 							text.AppendLine("[melmeto]");
 							text.AppendLine("type = http");
-							text.AppendLine("url = https://files.vendor.example");
+							text.AppendLine("url = " + _filesUrl);
 							await File.AppendAllTextAsync(path, text.ToString());
 						}
 					}
@@ -181,7 +183,7 @@ public partial class MainWindow : Window
 		}else{
 			// we need to remove the license key from this device
 			try{
-				var url = new StringBuilder("https://license.vendor.example");
+				var url = new StringBuilder(_licenseUrl);
 				url.Append('/').Append("remove");
 				url.Append('/').Append(_licenseKey);
 				var product = await _httpClient.GetFromJsonAsync<Product>(url.ToString());
@@ -205,7 +207,7 @@ public partial class MainWindow : Window
 			// check if text box has a value when initialized program dont read values
 			if(!string.IsNullOrEmpty(TextBoxLicenseKey.Text))
 				_licenseKey = TextBoxLicenseKey.Text;
-			var url = new StringBuilder("https://license.vendor.example");
+			var url = new StringBuilder(_licenseUrl);
 			url.Append('/').Append("license");
 			url.Append('/').Append(_licenseKey);
 			url.Append('/').Append(Environment.MachineName);
