@@ -42,7 +42,7 @@ public partial class MainWindow : Window
 		await Task.Run(async () =>
 		{
 			try{
-				var proc = new Process(){
+				using var proc = new Process(){
 					StartInfo = new ProcessStartInfo(){
 						FileName               = "rclone",
 						UseShellExecute        = false,
@@ -68,12 +68,12 @@ public partial class MainWindow : Window
 					}
 				}catch(Exception error){
 					Console.WriteLine(error);
-					throw;
+					return;
 				}
 			}
 
 			try{
-				var proc = new Process(){
+				using var proc = new Process(){
 					StartInfo = new ProcessStartInfo(){
 						FileName               = "rclone",
 						Arguments              = "config file",
@@ -105,20 +105,22 @@ public partial class MainWindow : Window
 							text.AppendLine("[melmeto]");
 							text.AppendLine("type = http");
 							text.AppendLine("url = " + _filesUrl);
+							Directory.CreateDirectory(Path.GetDirectoryName(path));
 							await File.AppendAllTextAsync(path, text.ToString());
 						}
 					}
 				}
+				await proc.WaitForExitAsync();
 			}catch(Exception error){
 				Console.WriteLine(error);
-				throw;
+				return;
 			}
 
 			try{
 				Console.WriteLine("Checking for updates...");
 				if(RuntimeInformation.IsOSPlatform(OSPlatform.Windows)){
 					// Check for updates on windows
-					var proc = new Process(){
+					using var proc = new Process(){
 						StartInfo = new ProcessStartInfo(){
 							FileName               = "rclone",
 							Arguments              = "sync melmeto:WindowsDesktop MelmeTo",
@@ -132,7 +134,7 @@ public partial class MainWindow : Window
 					_process = Process.Start("./MelmeTo/WP2.exe", new[]{ "-license", _licenseKey });
 				}else if(RuntimeInformation.IsOSPlatform(OSPlatform.Linux)){
 					// Check for updates on linux
-					var proc = new Process(){
+					using var proc = new Process(){
 						StartInfo = new ProcessStartInfo(){
 							FileName               = "rclone",
 							Arguments              = "sync melmeto:LinuxDesktop MelmeTo",
@@ -158,7 +160,7 @@ public partial class MainWindow : Window
 				}
 			}catch(Exception error){
 				Console.WriteLine(error);
-				throw;
+				return;
 			}
 		});
 		ButtonLaunch.IsEnabled = true;

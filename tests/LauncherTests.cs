@@ -123,7 +123,7 @@ public class LauncherTests : IDisposable
 		var port = FreePort();
 		_files = Process.Start("rclone", $"serve http \"{stubs}/stubs/files\" --addr 127.0.0.1:{port} --copy-links");
 		Environment.SetEnvironmentVariable("SYLELIO_FILES_URL", $"http://127.0.0.1:{port}");
-		Environment.SetEnvironmentVariable("RCLONE_CONFIG", Path.GetFullPath("rclone.conf"));
+		Environment.SetEnvironmentVariable("RCLONE_CONFIG", Path.GetFullPath("config/rclone.conf"));
 		Until(() => {
 			try{
 				using var client = new TcpClient("127.0.0.1", port);
@@ -229,13 +229,21 @@ public class LauncherTests : IDisposable
 
 		LaunchGame(window);
 		Until(() => !Directory.Exists("/proc/" + first));
-		Assert.Single(File.ReadAllLines("rclone.conf"), line => line == "[melmeto]");
+		Assert.Single(File.ReadAllLines("config/rclone.conf"), line => line == "[melmeto]");
 		window.Close();
 	}
 
 	[AvaloniaFact]
 	public void LaunchDownloadsMissingRclone()
 	{
+		Environment.SetEnvironmentVariable("PATH", "/nonexistent");
+		Environment.SetEnvironmentVariable("SYLELIO_FILES_URL", "http://127.0.0.1:" + FreePort());
+		var offline = Find<Button>(Behind(), "ButtonLaunch");
+		Click(offline);
+		Until(() => offline.IsEnabled);
+		Assert.False(File.Exists("rclone"));
+
+		Environment.SetEnvironmentVariable("PATH", _path);
 		ServeFiles();
 		var window = Behind();
 		Environment.SetEnvironmentVariable("PATH", "/nonexistent");
