@@ -179,7 +179,7 @@ public partial class MainWindow : Window
 			ButtonLicenseKey.Content = "Remove License Key";
 			try{
 				await File.WriteAllTextAsync("key.conf", _licenseKey);
-			}catch(Exception _){
+			}catch(Exception){
 				LabelLicenseKey.Content = "Could not store the license key.";
 			}
 		}else{
