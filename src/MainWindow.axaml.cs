@@ -90,15 +90,15 @@ public partial class MainWindow : Window
 					if(line is not null && line.Contains(".conf")){
 						// found config path
 						var path    = line.Trim();
-						var created = true;
+						var create  = true;
 						if(File.Exists(path)){
 							var content = await File.ReadAllLinesAsync(path);
 							if(content.Any(line => line.Contains("[melmeto]"))){
-								created = false;
+								create = false;
 							}
 						}
 
-						if(created){
+						if(create){
 							var text = new StringBuilder();
 							text.AppendLine();
 							text.AppendLine();
